@@ -53,11 +53,11 @@ namespace niconicoSeigaDownloader
             }, true);
             MinimizeCommand = new Command((arg) =>
             {
-
+                ((Window)arg).WindowState = WindowState.Minimized;
             }, true);
             HelpCommand = new Command((arg) =>
             {
-
+                MessageBox.Show(GlobalParams.APP_NAME + " " + Assembly.GetExecutingAssembly().GetName().Version.ToString());
             }, true);
             AddItemCommand = new Command((arg) =>
             {

@@ -1,0 +1,9 @@
+namespace niconicoSeigaDownloader
+{
+    public enum SearchType
+    {
+        KEYWORD,
+        TAG,
+        AUTHOR
+    }
+}
