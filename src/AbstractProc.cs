@@ -24,7 +24,7 @@ namespace niconicoSeigaDownloader
             // ロード
             string url       = "https://secure.nicovideo.jp/secure/login?site=seiga";
             string referer   = "https://secure.nicovideo.jp/secure/login_form";
-            string postData  = string.Format("next_url=&mail={0:s}&password={1:s}", mailAddress, password);
+            string postData  = string.Format("next_url=&mail={0:s}&password={1:s}", HttpUtility.UrlEncode(mailAddress), HttpUtility.UrlEncode(password));
             Encoding encoding = Encoding.GetEncoding("utf-8");
 
             THCommon.HttpUtility.PostHtml(url, referer, ref cookieContainer, postData, encoding.WebName, null);
@@ -33,7 +33,7 @@ namespace niconicoSeigaDownloader
         // ニコニコからHTMLを取得
         protected virtual string GetNiconicoPage(ref CookieContainer cookieContainer, string searchWord, int page)
         {
-            string url    = string.Format("http://seiga.nicovideo.jp/{0:s}/{1:s}?page={2:d}&target=illust", "search", searchWord, page);
+            string url    = string.Format("http://seiga.nicovideo.jp/{0:s}/{1:s}?page={2:d}&target=illust", "search", HttpUtility.UrlEncode(searchWord), page);
             string referer = "";
             Encoding encoding = Encoding.GetEncoding("utf-8");
 

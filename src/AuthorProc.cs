@@ -11,7 +11,7 @@ namespace niconicoSeigaDownloader
         // ニコニコからHTMLを取得 (searchWord は絵師のユーザーID)
         protected override string GetNiconicoPage(ref CookieContainer cookieContainer, string searchWord, int page)
         {
-            string url = string.Format("http://seiga.nicovideo.jp/{0:s}/{1:s}?page={2:d}&target=illust", "user/illust", searchWord, page);
+            string url = string.Format("http://seiga.nicovideo.jp/{0:s}/{1:s}?page={2:d}&target=illust", "user/illust", System.Web.HttpUtility.UrlEncode(searchWord), page);
             string referer = "";
             Encoding encoding = Encoding.GetEncoding("utf-8");
 

@@ -180,8 +180,15 @@ namespace niconicoSeigaDownloader
                 {
                     // Waits at most 5 seconds on the UI thread for the worker to notice the flag;
                     // if it takes longer, the method returns while the task keeps running and
-                    // IsProcessing stays true until it ends.
-                    this.task.Wait(5000);
+                    // IsProcessing stays true until it ends. A run that ended in an error has
+                    // nothing left to stop.
+                    try
+                    {
+                        this.task.Wait(5000);
+                    }
+                    catch (AggregateException)
+                    {
+                    }
                 }
             }, true);
             this.task = null;
@@ -213,48 +220,54 @@ namespace niconicoSeigaDownloader
         {
             // Runs on a worker thread and reads DownloadList directly, so entries added or removed
             // while a run is active change what Count and the index see mid-loop.
-            for (int i = 0; i < DownloadList.Count; i++)
+            try
             {
-                if (userAborted == true)
+                for (int i = 0; i < DownloadList.Count; i++)
                 {
-                    break;
-                }
-                dynamic item = DownloadList[i];
-                AbstractProc proc = ProcFactory.Create(item.SearchType);
-                proc.Execute(mailAddress, password, folderPath, item.SearchWord, new Func<dynamic, bool>((info) =>
-                {
-                    // Values are copied out of info before dispatching, because the UI update runs
-                    // later on the UI thread and info may have changed by then.
-                    string thumbnailUrl = info.ThumbnailUrl;
-                    string description = info.Description;
-                    int progress = info.Progress;
-                    window.Dispatcher.BeginInvoke((Action)(() =>
+                    if (userAborted == true)
                     {
-                        item.ThumbnailUrl = thumbnailUrl;
-                        item.Description = description;
-                        // Progress is set as a string here, while a new entry starts with the int
-                        // 0.
-                        item.Progress = progress.ToString();
+                        break;
+                    }
+                    dynamic item = DownloadList[i];
+                    AbstractProc proc = ProcFactory.Create(item.SearchType);
+                    proc.Execute(mailAddress, password, folderPath, item.SearchWord, new Func<dynamic, bool>((info) =>
+                    {
+                        // Values are copied out of info before dispatching, because the UI update runs
+                        // later on the UI thread and info may have changed by then.
+                        string thumbnailUrl = info.ThumbnailUrl;
+                        string description = info.Description;
+                        int progress = info.Progress;
+                        window.Dispatcher.BeginInvoke((Action)(() =>
+                        {
+                            item.ThumbnailUrl = thumbnailUrl;
+                            item.Description = description;
+                            // Progress is set as a string here, while a new entry starts with the int
+                            // 0.
+                            item.Progress = progress.ToString();
+                        }));
+
+                        // Returning userAborted is how the stop request reaches the running proc; true
+                        // asks it to end the current search early.
+                        return userAborted;
                     }));
 
-                    // Returning userAborted is how the stop request reaches the running proc; true
-                    // asks it to end the current search early.
-                    return userAborted;
-                }));
-
-                // Only a search that ran to the end without a stop gets the finished image; a
-                // stopped entry keeps its last reported thumbnail.
-                if (userAborted == false)
-                {
-                    item.ThumbnailUrl = this.lastImage;
+                    // Only a search that ran to the end without a stop gets the finished image; a
+                    // stopped entry keeps its last reported thumbnail.
+                    if (userAborted == false)
+                    {
+                        item.ThumbnailUrl = this.lastImage;
+                    }
                 }
             }
-            // IsProcessing is reset through the dispatcher so the change notification is raised on
-            // the UI thread, after every entry is done or the loop broke on a stop.
-            window.Dispatcher.BeginInvoke((Action)(() =>
+            finally
             {
-                this.IsProcessing = false;
-            }));
+                // IsProcessing is reset through the dispatcher so the change notification is raised on
+                // the UI thread, after every entry is done, the loop broke on a stop or Execute threw.
+                window.Dispatcher.BeginInvoke((Action)(() =>
+                {
+                    this.IsProcessing = false;
+                }));
+            }
         }
     }
 }

@@ -12,7 +12,7 @@ namespace niconicoSeigaDownloader
         protected override string GetNiconicoPage(ref CookieContainer cookieContainer, string searchWord, int page)
         {
             // Same as the base request, except the path segment is "tag" instead of "search".
-            string url = string.Format("http://seiga.nicovideo.jp/{0:s}/{1:s}?page={2:d}&target=illust", "tag", searchWord, page);
+            string url = string.Format("http://seiga.nicovideo.jp/{0:s}/{1:s}?page={2:d}&target=illust", "tag", System.Web.HttpUtility.UrlEncode(searchWord), page);
             string referer = "";
             Encoding encoding = Encoding.GetEncoding("utf-8");
 

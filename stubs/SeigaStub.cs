@@ -130,7 +130,7 @@ namespace niconicoSeigaDownloader.Stubs
 
         private void Answer(Stream stream, string host, string method, string path, Dictionary<string, string> headers)
         {
-            string[] parts = path.Split('?')[0].Split('/').Select(Uri.UnescapeDataString).ToArray();
+            string[] parts = path.Split('?')[0].Split('/').Select(WebUtility.UrlDecode).ToArray();
             Match    query = Regex.Match(path, "[?&](page|id)=([0-9]+)");
             int      page  = query.Success ? int.Parse(query.Groups[2].Value) : 1;
             string   extra = "";
@@ -189,7 +189,7 @@ namespace niconicoSeigaDownloader.Stubs
         // キーワード検索の結果ページ (20件ずつ、最終ページは「次の20件」がリンクなし)
         private static string KeywordPage(string word, List<Illust> hits, int page)
         {
-            var html = new StringBuilder("<a href=\"/search/" + Uri.EscapeDataString(word) + "?target=illust\">一般</a><span class=\"count\">(" + hits.Count + ")</span>\n");
+            var html = new StringBuilder("<a href=\"/search/" + WebUtility.UrlEncode(word) + "?target=illust\">一般</a><span class=\"count\">(" + hits.Count + ")</span>\n");
             foreach (Illust illust in hits.Skip((page - 1) * 20).Take(20))
             {
                 html.Append("<a href=\"http://seiga.nicovideo.jp/seiga/im" + illust.Id + "?track=seiga_illust_keyword\" ><img src=\"http://lohas.nicoseiga.jp/thumb/" + illust.Id + "q?\" alt=\"\"></a>\n");

@@ -11,8 +11,9 @@ namespace niconicoSeigaDownloader.Tests
     // 全テストで1つのスタブ (プロキシ設定はプロセス全体にかかるため)
     public static class Site
     {
-        public const string Mail     = "user@example.com";
-        public const string Password = "secret";
+        // 記号入りのアカウント (フォームで URL エンコードされて届くこと)
+        public const string Mail     = "user+seiga@example.com";
+        public const string Password = "p&ss+word%1";
 
         public static readonly List<SeigaStub.Illust> Gallery = new List<SeigaStub.Illust>
         {
@@ -22,6 +23,7 @@ namespace niconicoSeigaDownloader.Tests
             Illust(1000004, "川", "5000", "someone", "風景", "水"),
             Illust(1000005, "花", "5001", "山田花子"),
             Illust(1000006, "木", "5001", "山田花子"),
+            Illust(1000007, "C#入門", "5003", "someone", "C#"),
         }
         .Concat(Enumerable.Range(2000001, 21).Select(id => Illust(id, "cat " + id, "5000", "someone")))
         .Concat(Enumerable.Range(3000001, 41).Select(id => Illust(id, "blue " + id, "5002", "空", "sky")))
@@ -129,6 +131,17 @@ namespace niconicoSeigaDownloader.Tests
 
             Assert.Empty(infos);
             Assert.Empty(Directory.GetFileSystemEntries(folder));
+        }
+
+        [Theory]
+        [InlineData(SearchType.KEYWORD)]
+        [InlineData(SearchType.TAG)]
+        public void WordWithHashIsSentWhole(SearchType searchType)
+        {
+            string folder;
+            List<dynamic> infos = Site.Run(searchType, "C#", Site.Password, out folder);
+
+            Site.AssertSaved(folder, "C#", infos, "", Site.Ids(1000007));
         }
 
         [Fact]
