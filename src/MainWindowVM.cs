@@ -155,7 +155,7 @@ namespace niconicoSeigaDownloader
 
                 // A run needs both account values; if either is missing the settings window opens
                 // and nothing starts, even if the user then fills them in.
-                if (string.IsNullOrEmpty(((dynamic)GlobalSettings.GetInstance()).MailAddress) || string.IsNullOrEmpty(((dynamic)GlobalSettings.GetInstance()).Password))
+                if (string.IsNullOrEmpty(GlobalSettings.GetInstance().MailAddress) || string.IsNullOrEmpty(GlobalSettings.GetInstance().Password))
                 {
                     MessageBox.Show("アカウントを設定してください。");
                     this.OnEnvironmentCommand((Window)arg);
@@ -168,8 +168,8 @@ namespace niconicoSeigaDownloader
                 this.userAborted = false;
                 // Settings are read here on the UI thread and passed in, so the worker uses one
                 // fixed set of values for the whole run.
-                string mailAddress = ((dynamic)GlobalSettings.GetInstance()).MailAddress;
-                string password = ((dynamic)GlobalSettings.GetInstance()).Password;
+                string mailAddress = GlobalSettings.GetInstance().MailAddress;
+                string password = GlobalSettings.GetInstance().Password;
                 string folderPath = GlobalSettings.GetInstance().StoringFolderPath;
                 task = Task.Factory.StartNew(() => this.execImpl(window, mailAddress, password, folderPath));
             }, true);
@@ -199,13 +199,13 @@ namespace niconicoSeigaDownloader
         {
             var editWindow = new EnvironmentWindow();
             editWindow.Owner = owner;
-            ((EnvironmentWindowVM)editWindow.DataContext).MailAddress = (string)((dynamic)GlobalSettings.GetInstance()).MailAddress;
-            ((EnvironmentWindowVM)editWindow.DataContext).Password = (string)((dynamic)GlobalSettings.GetInstance()).Password;
+            ((EnvironmentWindowVM)editWindow.DataContext).MailAddress = GlobalSettings.GetInstance().MailAddress;
+            ((EnvironmentWindowVM)editWindow.DataContext).Password = GlobalSettings.GetInstance().Password;
             var result = editWindow.ShowDialog();
             if (result == true)
             {
-                ((dynamic)GlobalSettings.GetInstance()).MailAddress = ((EnvironmentWindowVM)editWindow.DataContext).MailAddress;
-                ((dynamic)GlobalSettings.GetInstance()).Password = ((EnvironmentWindowVM)editWindow.DataContext).Password;
+                GlobalSettings.GetInstance().MailAddress = ((EnvironmentWindowVM)editWindow.DataContext).MailAddress;
+                GlobalSettings.GetInstance().Password = ((EnvironmentWindowVM)editWindow.DataContext).Password;
             }
         }
 
